@@ -37,12 +37,12 @@ public static class ModuleEditor
     /// Resource nodes are absent from this list, although Rename and CanDelete do accept them.
     /// </summary>
     public static bool CanEdit(TreeNode n) => n.Kind is NodeKind.Assembly or NodeKind.Namespace
-        or NodeKind.Unit or NodeKind.Type or NodeKind.Interface or NodeKind.Enum or NodeKind.Method
+        or NodeKind.Struct or NodeKind.Class or NodeKind.Interface or NodeKind.Enum or NodeKind.Method
         or NodeKind.Constructor or NodeKind.Delegate or NodeKind.Field or NodeKind.Property or NodeKind.Event;
 
     /// <summary>Types expose their full name as a path (namespace + name); members,
     /// resources and binding records expose theirs as a single identifier.</summary>
-    public static bool IsType(TreeNode n) => n.Kind is NodeKind.Type or NodeKind.Unit
+    public static bool IsType(TreeNode n) => n.Kind is NodeKind.Class or NodeKind.Struct
         or NodeKind.Interface or NodeKind.Enum or NodeKind.Delegate;
 
     /// <summary>

@@ -70,7 +70,7 @@ public static class SearchEngine
         if (all || kind == SearchKind.Property) Nodes(n => n.Kind == NodeKind.Property, "Property");
         if (all || kind == SearchKind.Event) Nodes(n => n.Kind == NodeKind.Event, "Event");
         if (all || kind == SearchKind.Resource) Nodes(n => n.Kind == NodeKind.Resource, "Resource");
-        if (all || kind == SearchKind.Dll) Nodes(n => n.Kind is NodeKind.Reference or NodeKind.ResourceReference or NodeKind.ModuleReference, "Reference");
+        if (all || kind == SearchKind.Dll) Nodes(n => n.Kind == NodeKind.Reference, "Reference");
 
         var module = s.Module;
         // Without a loaded module only the analysis report's strings remain searchable; P/Invoke

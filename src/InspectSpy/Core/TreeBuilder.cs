@@ -59,9 +59,9 @@ public static class TreeBuilder
             var res = new TreeNode { Name = "Resources", FullName = "Resources", Kind = NodeKind.ResourceFolder, Parent = root };
             foreach (var e in r.Resources)
             {
-                // Resource entries are flagged only at Warning or above; lower severities leave
+                // Resource entries are flagged only at Medium or above; lower severities leave
                 // Flag null.
-                var en = new TreeNode { Name = e.Name, FullName = e.Name, Kind = NodeKind.Resource, Parent = res, Payload = e, Flag = e.Severity >= Severity.Warning ? e.Severity : null };
+                var en = new TreeNode { Name = e.Name, FullName = e.Name, Kind = NodeKind.Resource, Parent = res, Payload = e, Flag = e.Severity >= Severity.Medium ? e.Severity : null };
                 foreach (var it in ResourceItems.Expand(e))
                 {
                     // Strips the parent's name plus one more character, so item
@@ -162,8 +162,8 @@ public static class TreeBuilder
         }
 
         // This must run after all children exist: the type's own severity is raised to the worst
-        // flag among its nested types and members, so an own value of null with a Warning field
-        // gives Warning.
+        // flag among its nested types and members, so an own value of null with a Medium field
+        // gives Medium.
         n.Flag = r.TokenSeverity.TryGetValue(n.Token, out var own) ? own : null;
         n.Flag = Max(n.Flag, MaxFlag(n.Children));
     }

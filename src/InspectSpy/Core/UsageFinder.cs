@@ -277,6 +277,13 @@ public static partial class UsageFinder
         catch { return 0u; }
     }
 
+    /// <summary>The definition behind a type reference, or null when it is outside the loaded
+    /// assemblies or resolving it throws.</summary>
+    private static TypeDef? Resolve(ITypeDefOrRef? t)
+    {
+        try { return t?.ResolveTypeDef(); } catch { return null; }
+    }
+
     /// <summary>
     /// The label is the declaring type, the method name and the cleaned parameter types, such as
     /// Ns.T.M(Int32, String). It also serves as the sort and de-duplication key, and "?" stands in

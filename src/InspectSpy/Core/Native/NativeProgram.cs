@@ -10,6 +10,7 @@
 using System.Text;
 
 using Iced.Intel;
+using Decoder = Iced.Intel.Decoder;
 
 namespace InspectSpy.Core.Native
 {
@@ -37,7 +38,7 @@ namespace InspectSpy.Core.Native
         /// </summary>
         public readonly List<(ulong at, ulong target)> Calls = new();
         /// <summary>Writes to the frame that were a literal byte (MOV [ebp-0xE], 'i').</summary>
-        public readonly Dictionary<(Register baseReg, long disp), byte> StackBytes = new();
+        public readonly Dictionary<(Register reg, long off), byte> StackBytes = new();
         public Severity? Flag { get; set; }
         /// <summary>
         /// Set when the first instruction is a jmp through an IAT slot.
@@ -94,7 +95,7 @@ namespace InspectSpy.Core.Native
         /// </summary>
         public readonly Dictionary<ulong, List<(ulong func, ulong ip)>> Refs = new();
         /// <summary>API IAT entry → every code site that calls it through a thunk.</summary>
-        public readonly Dictionary<ulong, List<(ulong func, ulong ip)>> ImportXrefs = new();
+        public readonly Dictionary<ulong, List<(ulong fn, ulong ip)>> ImportXrefs = new();
         /// <summary>Thunk function start → API display name.</summary>
         public readonly Dictionary<ulong, string> ThunkName = new();
         /// <summary>
@@ -348,7 +349,7 @@ namespace InspectSpy.Core.Native
             }
         }
 
-        private static void AddRef(Dictionary<ulong, List<(ulong func, ulong ip)>> d, ulong addr, ulong func, ulong ip)
+        private static void AddRef(Dictionary<ulong, List<(ulong fn, ulong ip)>> d, ulong addr, ulong func, ulong ip)
         {
             // Creates the list on first use. Once 64 sites are stored, further sites are dropped.
             if (!d.TryGetValue(addr, out var l)) d[addr] = l = new();
