@@ -1,0 +1,157 @@
+using dnlib.DotNet;
+using dnlib.DotNet.Emit;
+using InspectSpy.Core;
+using Xunit;
+
+namespace InspectSpy.Tests;
+
+/// <summary>The jobs on a .NET assembly, each run from AssemblySession as the program runs it.</summary>
+public class ManagedJobsTests
+{
+    static AssemblySession Open(ModuleDef? mod = null)
+    {
+        var path = TestFiles.Save(TestFiles.Bytes(mod ?? TestFiles.Managed()), ".dll");
+        return AssemblySession.Load(path, null);
+    }
+
+    static TreeNode Node(AssemblySession s, NodeKind kind, string name) =>
+        s.AllNodes.First(n => n.Kind == kind && n.Name.StartsWith(name));
+
+    [Fact]
+    public void LoadAnalysesTheAssembly()
+    {
+        using var s = Open();
+        var r = s.Report;
+        Assert.False(s.IsNative);
+        Assert.Equal("Sample", r.AssemblyName);
+        Assert.Contains(r.Findings, f => f.Title == "WebClient download" && f.Location.Contains("Run"));
+        Assert.Contains(r.Findings, f => f.Title == "Process.Start");
+        Assert.Contains(r.Behaviors, b => b.Title.StartsWith("Download"));
+        Assert.Contains(r.Strings, x => x.Value == TestFiles.Url);
+        Assert.Contains(r.Resources, x => x.Name == "payload.bin" && x.Size == 13);
+        Assert.True(r.Score > 0);
+        Assert.Equal(64, r.Sha256.Length);
+    }
+
+    [Fact]
+    public void TreeHoldsTypesMembersResourcesAndPeStructure()
+    {
+        using var s = Open();
+        Assert.Equal(NodeKind.Assembly, s.Root.Kind);
+        var run = Node(s, NodeKind.Method, "Run");
+        Assert.Same(run, s.Map[run.Token]);
+        Assert.Equal(NodeKind.Class, run.Parent!.Kind);
+        Assert.Contains(s.AllNodes, n => n.Kind == NodeKind.Resource && n.Name.Contains("payload.bin"));
+
+        var dos = s.Root.Children.First(n => n.Name == "PE").Children[0];
+        var text = s.Render(dos, false, default);
+        Assert.Contains("offset 0x00000000", text);
+        Assert.Contains("0x5A4D", text);
+    }
+
+    [Fact]
+    public void RendersCSharpILAndVisualBasic()
+    {
+        using var s = Open();
+        var run = Node(s, NodeKind.Method, "Run");
+        Assert.Contains("DownloadString(\"" + TestFiles.Url + "\")", s.Render(run, 0, default));
+        Assert.Contains("ldstr", s.Render(run, 1, default));
+        var rich = s.RenderRich(run, 0, default);
+        Assert.Contains("Process.Start", rich.Text);
+        Assert.NotEmpty(rich.Refs);
+        Assert.Contains("converter", s.RenderRich(run, 3, default).Text);
+    }
+
+    [Fact]
+    public void SearchFindsStringsAndMembers()
+    {
+        using var s = Open();
+        Assert.Contains(SearchEngine.Run(s, "evil.example", SearchKind.String, default), h => h.Needle == TestFiles.Url);
+        Assert.Contains(SearchEngine.Run(s, "helper", SearchKind.Method, default), h => h.Name.StartsWith("Helper"));
+        Assert.Empty(SearchEngine.Run(s, "  ", SearchKind.All, default));
+    }
+
+    [Fact]
+    public void UsagesListTheCallers()
+    {
+        using var s = Open();
+        var run = Node(s, NodeKind.Method, "Run");
+        Assert.Contains("Helper", UsageFinder.Render(s.Module, run.Token, default).Text);
+        Assert.Contains("Nothing to analyze", UsageFinder.Render(s.Module, 0, default).Text);
+    }
+
+    [Fact]
+    public void EditsAreSavedWithTheModule()
+    {
+        using var s = Open();
+        var m = s.Module;
+        var type = Node(s, NodeKind.Class, "Dropper");
+        MemberFactory.Method(m, type.Token, "public static int Count");
+        MemberFactory.Field(m, type.Token, "static string Version");
+        Assert.Throws<InvalidOperationException>(() => MemberFactory.Field(m, type.Token, "Name"));
+        ModuleEditor.Rename(m, type, "Loader");
+        ModuleEditor.Delete(m, Node(s, NodeKind.Method, "Helper"));
+        ModuleEditor.AddResource(m, "extra.txt", [1, 2, 3]);
+        Assert.Throws<InvalidOperationException>(() => ModuleEditor.AddResource(m, "extra.txt", [4]));
+
+        var saved = ModuleDefMD.Load(ModuleEditor.ToBytes(m));
+        var t = saved.Find("Demo.Loader", false)!;
+        Assert.NotNull(t.FindMethod("Count"));
+        Assert.NotNull(t.FindField("Version"));
+        Assert.Null(t.FindMethod("Helper"));
+        Assert.NotNull(saved.Resources.FindEmbeddedResource("extra.txt"));
+    }
+
+    [Fact]
+    public void PatchReplacesBodiesAndAssemblyEditorSaves()
+    {
+        using var s = Open();
+        var fix = TestFiles.Managed();
+        var run = fix.Find("Demo.Dropper", false).FindMethod("Run");
+        run.Body.Instructions.Clear();
+        run.Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        CodePatcher.Apply(s.Module, TestFiles.Bytes(fix));
+        Assert.Single(s.Module.Find("Demo.Dropper", false).FindMethod("Run").Body.Instructions);
+
+        AssemblyEditor.Apply(s.Module, "Clean", "Clean tool", new Version(2, 0, 0, 0), new Dictionary<string, string> { ["Demo"] = "Tools" }, "");
+        var path = TestFiles.Save([], ".dll");
+        AssemblyEditor.Save(s.Module, path);
+        var saved = ModuleDefMD.Load(path);
+        Assert.Equal("Clean", saved.Assembly.Name.String);
+        Assert.Equal(new Version(2, 0, 0, 0), saved.Assembly.Version);
+        Assert.NotNull(saved.Find("Tools.Dropper", false));
+    }
+
+    [Fact]
+    public void HexViewShowsBytesAndMethodBodies()
+    {
+        using var s = Open();
+        var dump = HexView.Dump(s.Bytes!, 0, 20);
+        Assert.Contains("20 bytes", dump);
+        Assert.Contains("00000000  4D 5A", dump);
+        Assert.Contains("00000010", dump);
+        var run = s.Module.Find("Demo.Dropper", false).FindMethod("Run");
+        Assert.Contains("ldstr", HexView.Method(s.Module, s.Bytes!, run, true));
+    }
+
+    [Fact]
+    public void ReadModesRefuseTheWrongKindOfFile()
+    {
+        var native = TestFiles.Save(TestFiles.Native(), ".exe");
+        Assert.Throws<InvalidOperationException>(() => AssemblySession.Load(native, null, ReadMode.DotNet));
+        var text = TestFiles.Save("just text, not a program"u8.ToArray(), ".exe");
+        Assert.Throws<InvalidOperationException>(() => AssemblySession.Load(text, null));
+        Assert.Throws<InvalidOperationException>(() => AssemblySession.Load(text, null, ReadMode.Native));
+    }
+
+    [Fact]
+    public void ReportIsWrittenAsJsonAndMarkdown()
+    {
+        using var s = Open();
+        var json = System.Text.Json.JsonDocument.Parse(ReportWriter.Json(s.Report)).RootElement;
+        Assert.Equal(s.Report.Sha256, json.GetProperty("Sha256").GetString());
+        var md = ReportWriter.Markdown(s.Report);
+        Assert.Contains("WebClient download", md);
+        Assert.Contains(s.Report.Sha256, md);
+    }
+}

@@ -1,0 +1,58 @@
+using InspectSpy.Core;
+using InspectSpy.Core.Native;
+using Xunit;
+
+namespace InspectSpy.Tests;
+
+/// <summary>The jobs on a native PE, and the Core logic that the program's handlers call.</summary>
+public class NativeJobsTests
+{
+    [Fact]
+    public void LoadAnalysesANativePe()
+    {
+        var path = TestFiles.Save(TestFiles.Native(), ".exe");
+        using var s = AssemblySession.Load(path, null);
+        Assert.True(s.IsNative);
+        Assert.True(s.Report.IsNative);
+        Assert.Contains(s.Report.Imports, i => i.Function == "CreateRemoteThread");
+        Assert.Contains(s.Report.Findings, f => f.Category == Rules.INJECT);
+
+        var fn = s.AddrMap![0x140001000];
+        Assert.Equal(NodeKind.Function, fn.Kind);
+        Assert.Contains("VirtualAllocEx", s.Render(fn, 1, default));
+        Assert.Contains("48 83 EC 28", s.Render(fn, 2, default));
+        Assert.Contains("CreateRemoteThread", s.Render(fn, 0, default));
+        Assert.Contains(s.AllNodes, n => n.Kind == NodeKind.Import && n.Parent!.Kind == NodeKind.ImportDll && n.Parent.Name == "kernel32.dll");
+    }
+
+    [Fact]
+    public void FileFactsReadTheVersionResource()
+    {
+        var f = FileFacts.Read(TestFiles.Save(TestFiles.Native(), ".exe"));
+        Assert.Equal("Acme Ltd", f.Company);
+        Assert.Equal("1.2.3.4", f.FileVersion);
+        Assert.False(f.Signed);
+        Assert.Equal("Acme Ltd  ·  1.2.3.4", f.PublisherLine(true));
+
+        var none = FileFacts.Read(TestFiles.Save("not a PE"u8.ToArray(), ".txt"));
+        Assert.Equal("unknown publisher", none.PublisherLine(true));
+    }
+
+    [Fact]
+    public void IconsAreBuiltFromTheIconGroup()
+    {
+        var pe = PeImage.Parse(TestFiles.Native());
+        var ico = ResourceOps.BuildIco(pe.Resources)!;
+        Assert.Equal(new byte[] { 0, 0, 1, 0, 1, 0, 1, 1 }, ico[..8]);
+        Assert.Equal(22, BitConverter.ToInt32(ico, 18));
+        Assert.Equal(TestFiles.IconImage, ico[22..]);
+        Assert.Null(ResourceOps.BuildIco(pe.Resources.Where(r => r.Type != "ICON").ToList()));
+
+        var single = ResourceOps.SingleIcon(pe.Resources.First(r => r.Type == "ICON"))!;
+        Assert.Equal(ico, single);
+    }
+
+    [Fact]
+    public void VirusTotalLinkUsesTheLowercaseHash() =>
+        Assert.Equal("https://www.virustotal.com/gui/file/abcdef", VirusTotal.ReportUrl("ABCDEF"));
+}
