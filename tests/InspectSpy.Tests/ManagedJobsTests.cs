@@ -34,6 +34,20 @@ public class ManagedJobsTests
     }
 
     [Fact]
+    public void ProtectorMarkersAreNamedAndPackagingIsOnlyNoted()
+    {
+        var mod = TestFiles.Managed();
+        mod.Types.Add(new TypeDefUser("", "ConfusedByAttribute", mod.CorLibTypes.Object.TypeDefOrRef));
+        mod.Types.Add(new TypeDefUser("Costura", "AssemblyLoader", mod.CorLibTypes.Object.TypeDefOrRef));
+        using var s = Open(mod);
+        var r = s.Report;
+        Assert.Contains(r.Protections, p => p.Name == "ConfuserEx" && p.Severity == Severity.Medium);
+        Assert.Contains(r.Findings, f => f.Title == "Protected with ConfuserEx");
+        Assert.Contains(r.Protections, p => p.Name.StartsWith("Costura") && p.Severity == Severity.Info);
+        Assert.DoesNotContain(r.Findings, f => f.Title.Contains("Costura"));
+    }
+
+    [Fact]
     public void TreeHoldsTypesMembersResourcesAndPeStructure()
     {
         using var s = Open();

@@ -26,6 +26,17 @@ public class NativeJobsTests
     }
 
     [Fact]
+    public void AnAssemblyAppendedAfterTheImageIsCarvedOut()
+    {
+        var managed = TestFiles.Bytes(TestFiles.Managed());
+        var path = TestFiles.Save([.. TestFiles.Native()[..0xA00], .. managed], ".exe");
+        using var s = AssemblySession.Load(path, null);
+        Assert.Contains(s.Report.Findings, f => f.Severity == Severity.Critical && f.Title.Contains("overlay"));
+        var node = Assert.Single(s.Root.Children.First(n => n.Name.StartsWith("Embedded .NET")).Children);
+        Assert.Equal(managed, ((EmbeddedAssembly)node.Payload!).Data);
+    }
+
+    [Fact]
     public void FileFactsReadTheVersionResource()
     {
         var f = FileFacts.Read(TestFiles.Save(TestFiles.Native(), ".exe"));
