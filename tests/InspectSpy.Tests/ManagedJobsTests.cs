@@ -31,6 +31,44 @@ public class ManagedJobsTests
         Assert.Contains(r.Resources, x => x.Name == "payload.bin" && x.Size == 13);
         Assert.True(r.Score > 0);
         Assert.Equal(64, r.Sha256.Length);
+
+        var dir = Path.Combine(Path.GetTempPath(), "inspectspy-" + Guid.NewGuid().ToString("N"));
+        s.ExportSource(dir, null, default);
+        var build = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", ["build", Path.Combine(dir, "Sample")]) { RedirectStandardOutput = true })!;
+        var log = build.StandardOutput.ReadToEnd();
+        build.WaitForExit();
+        Assert.True(build.ExitCode == 0, log);
+    }
+
+    [Fact]
+    public void PayloadsResourcesAndHiddenApiNamesGiveTheTagsThatBehavioursRead()
+    {
+        var mod = TestFiles.Managed();
+        var type = mod.Find("Demo.Dropper", false);
+        var resolve = new MethodDefUser("GetProcAddress", MethodSig.CreateStatic(mod.CorLibTypes.IntPtr, mod.CorLibTypes.IntPtr, mod.CorLibTypes.String),
+            MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.PinvokeImpl)
+            { ImplMap = new ImplMapUser(new ModuleRefUser(mod, "kernel32.dll"), "GetProcAddress", PInvokeAttributes.CallConvWinapi) };
+        type.Methods.Add(resolve);
+        var random = new byte[8192];
+        new Random(1).NextBytes(random);
+        byte[] pe = [(byte)'M', (byte)'Z', .. new byte[64]];
+        var load = TestFiles.Static(type, "Load");
+        foreach (var text in new[] { "WriteProcessMemory", "CreateRemoteThread", "1.0.0.0", Convert.ToBase64String(pe), Convert.ToBase64String(random[..300]) })
+        {
+            load.Body.Instructions.Add(OpCodes.Ldstr.ToInstruction(text));
+            load.Body.Instructions.Add(OpCodes.Pop.ToInstruction());
+        }
+        load.Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        mod.Resources.Add(new EmbeddedResource("stub.exe", pe));
+        mod.Resources.Add(new EmbeddedResource("data.bin", random));
+
+        using var s = Open(mod);
+        var tags = s.Report.Findings.Select(f => f.Tag).ToHashSet();
+        Assert.Superset(new HashSet<string> { "payload.string", "payload.embedded", "resource.encrypted", "payload.blob", "name.inject.write", "name.inject.thread" }, tags);
+        Assert.DoesNotContain("net.payload", tags);
+        Assert.DoesNotContain(s.Report.Findings, f => f.Title == "Hard-coded IP");
+        Assert.Contains(s.Report.Behaviors, b => b.Title == "Embedded payload");
+        Assert.Contains(s.Report.Behaviors, b => b.Title == "Hidden injection APIs");
     }
 
     [Fact]
@@ -45,6 +83,16 @@ public class ManagedJobsTests
         Assert.Contains(r.Findings, f => f.Title == "Protected with ConfuserEx");
         Assert.Contains(r.Protections, p => p.Name.StartsWith("Costura") && p.Severity == Severity.Info);
         Assert.DoesNotContain(r.Findings, f => f.Title.Contains("Costura"));
+
+        // Bodies with an invalid header byte, which dnlib reads as empty.
+        var type = mod.Find("Demo.Dropper", false);
+        for (int i = 0; i < 5; i++) TestFiles.Static(type, "B" + i).Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        var bytes = TestFiles.Bytes(mod);
+        var md = ModuleDefMD.Load(bytes);
+        foreach (var m in md.Find("Demo.Dropper", false).Methods.Where(m => m.Name.StartsWith("B")))
+            bytes[(int)md.Metadata.PEImage.ToFileOffset(m.RVA)] = 0;
+        using var broken = AssemblySession.Load(TestFiles.Save(bytes, ".dll"), null);
+        Assert.Contains(broken.Report.Protections, p => p.Name == "Encrypted method bodies");
     }
 
     [Fact]
@@ -66,10 +114,16 @@ public class ManagedJobsTests
     [Fact]
     public void RendersCSharpILAndVisualBasic()
     {
-        using var s = Open();
+        var mod = TestFiles.Managed();
+        var self = new MethodDefUser("Self", MethodSig.CreateInstance(mod.CorLibTypes.Object), MethodAttributes.Public) { Body = new CilBody() };
+        self.Body.Instructions.Add(OpCodes.Ldarg_0.ToInstruction());
+        self.Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        mod.Find("Demo.Dropper", false).Methods.Add(self);
+        using var s = Open(mod);
         var run = Node(s, NodeKind.Method, "Run");
         Assert.Contains("DownloadString(\"" + TestFiles.Url + "\")", s.Render(run, 0, default));
         Assert.Contains("ldstr", s.Render(run, 1, default));
+        Assert.Matches(@"ldarg\.0\s", s.RenderRich(Node(s, NodeKind.Method, "Self"), 1, default).Text);
         var rich = s.RenderRich(run, 0, default);
         Assert.Contains("Process.Start", rich.Text);
         Assert.NotEmpty(rich.Refs);

@@ -21,7 +21,9 @@ public class NativeJobsTests
         Assert.Equal(NodeKind.Function, fn.Kind);
         Assert.Contains("VirtualAllocEx", s.Render(fn, 1, default));
         Assert.Contains("48 83 EC 28", s.Render(fn, 2, default));
-        Assert.Contains("CreateRemoteThread", s.Render(fn, 0, default));
+        var pseudo = s.Render(fn, 0, default);
+        Assert.Contains("CreateRemoteThread", pseudo);
+        Assert.Contains("    dword ptr [rbx]--;", pseudo);
         Assert.Contains(s.AllNodes, n => n.Kind == NodeKind.Import && n.Parent!.Kind == NodeKind.ImportDll && n.Parent.Name == "kernel32.dll");
     }
 
@@ -34,6 +36,24 @@ public class NativeJobsTests
         Assert.Contains(s.Report.Findings, f => f.Severity == Severity.Critical && f.Title.Contains("overlay"));
         var node = Assert.Single(s.Root.Children.First(n => n.Name.StartsWith("Embedded .NET")).Children);
         Assert.Equal(managed, ((EmbeddedAssembly)node.Payload!).Data);
+    }
+
+    [Fact]
+    public void APyInstallerArchiveFollowedByASignatureIsRead()
+    {
+        var packed = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true))
+            z.Write("print('hello from python')"u8);
+        byte[] data = packed.ToArray(), name = "main\0\0"u8.ToArray();
+        static byte[] BE(params int[] v) => v.SelectMany(x => BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(x))).ToArray();
+        byte[] toc = [.. BE(18 + name.Length, 0, data.Length, 26), 1, (byte)'s', .. name];
+        byte[] cookie = [.. "MEI\x0C\x0B\x0A\x0B\x0E"u8, .. BE(data.Length + toc.Length + 88, data.Length, toc.Length, 311), .. "python311.dll"u8, .. new byte[51]];
+        var path = TestFiles.Save([.. TestFiles.Native(), .. data, .. toc, .. cookie, .. new byte[256]], ".exe");
+
+        using var s = AssemblySession.Load(path, null);
+        var script = Assert.Single(s.Root.Children.First(n => n.Name.StartsWith("Python")).Children);
+        Assert.Equal("main", script.FullName);
+        Assert.Contains("hello from python", s.Render(script, 0, default));
     }
 
     [Fact]

@@ -95,10 +95,10 @@ static class TestFiles
         Section(d, 1, ".idata", 0x2000, 0x400, 0xC0000040);
         Section(d, 2, ".rsrc", 0x3000, 0x600, 0x40000040, 0x400);
 
-        // sub rsp,28h · call [VirtualAllocEx] · call [CreateRemoteThread] · add rsp,28h · ret
-        byte[] code = [0x48, 0x83, 0xEC, 0x28, 0xFF, 0x15, 0, 0, 0, 0, 0xFF, 0x15, 0, 0, 0, 0, 0x48, 0x83, 0xC4, 0x28, 0xC3];
-        W(code, 6, 0x2060u - 0x100Au);
-        W(code, 12, 0x2068u - 0x1010u);
+        // sub rsp,28h · lock dec dword ptr [rbx] · call [VirtualAllocEx] · call [CreateRemoteThread] · add rsp,28h · ret
+        byte[] code = [0x48, 0x83, 0xEC, 0x28, 0xF0, 0xFF, 0x0B, 0xFF, 0x15, 0, 0, 0, 0, 0xFF, 0x15, 0, 0, 0, 0, 0x48, 0x83, 0xC4, 0x28, 0xC3];
+        W(code, 9, 0x2060u - 0x100Du);
+        W(code, 15, 0x2068u - 0x1013u);
         code.CopyTo(d, 0x200);
 
         // import descriptor, lookup table at 0x2040, address table at 0x2060, names after

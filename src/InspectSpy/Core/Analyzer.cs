@@ -50,14 +50,17 @@ public static class Analyzer
         progress?.Report("scanning method bodies");
         var callCounts = new Dictionary<MethodDef, int>();
         var strings = new Dictionary<string, StringEntry>(StringComparer.Ordinal);
+        // Imports first, so that the string scan knows which API names are imported.
+        foreach (var m in types.SelectMany(t => t.Methods).Where(m => m.ImplMap != null))
+            Import(ctx, m);
         foreach (var t in types)
             foreach (var m in t.Methods)
             {
-                if (m.ImplMap != null) Import(ctx, m);
                 if (!m.HasBody) continue;
                 IList<Instruction> code;
-                try { code = m.Body.Instructions; }
-                catch { ctx.BrokenBodies++; continue; }
+                // dnlib gives an unreadable body as an empty one.
+                try { code = m.Body.Instructions; } catch { code = []; }
+                if (code.Count == 0) { ctx.BrokenBodies++; continue; }
                 Body(ctx, m, code, callCounts, strings);
             }
 
@@ -88,7 +91,7 @@ public static class Analyzer
         var tfa = module.Assembly?.CustomAttributes.Find("System.Runtime.Versioning.TargetFrameworkAttribute");
         r.TargetFramework = tfa?.ConstructorArguments.Count > 0 ? tfa.ConstructorArguments[0].Value?.ToString() ?? "" : "";
         r.RuntimeVersion = module.RuntimeVersion ?? "";
-        r.ModuleKind = module.Kind switch { ModuleKind.Console => "Console EXE", ModuleKind.Windows => "GUI EXE", ModuleKind.Dll => "DLL", _ => "netmodule" };
+        r.ModuleKind = module.Kind.ToString();
         r.Platform = module.Machine.ToString() + (module.Is32BitRequired ? " · 32-bit" : module.Is32BitPreferred ? " · AnyCPU (32-bit preferred)" : "");
         r.IsILOnly = module.IsILOnly;
         r.EntryPoint = module.EntryPoint != null ? Loc(module.EntryPoint) : "";
@@ -158,8 +161,16 @@ public static class Analyzer
             Flag(e, "URL", Severity.Low);
             ctx.Add("ioc:url", Severity.Low, "IOC", "URL", Lang.L("رابط داخل البرنامج، شوف وين يتصل.", "URL inside the program, check where it connects."), "ioc.url", m, url.Value, needle);
         }
+        // An API name as a string that no P/Invoke imports is resolved at runtime, as in NativeAnalyzer.
+        var dyn = text.Length < 48 ? Rules.MatchNative(text) : null;
+        if (dyn != null && dyn.Severity >= Severity.High && !ctx.R.Imports.Any(i => i.Function.Equals(text, StringComparison.OrdinalIgnoreCase)))
+        {
+            Flag(e, "API name: " + text, Severity.Medium);
+            ctx.Add("dyn:" + dyn.Id, Severity.Medium, "EVASION", "API name as a string: " + text,
+                Lang.L("اسم API مكتوب كنص ومو موجود في الاستيرادات، يعني يجيبه بالخفاء وقت التشغيل. ", "API name written as a string and missing from the imports, it is resolved covertly at runtime. ") + dyn.Why, "name." + dyn.Tag, m, text, needle);
+        }
         var ip = Rules.IPv4.Match(text);
-        if (ip.Success && !ip.Groups[1].Value.StartsWith("0.") && ip.Groups[1].Value != "127.0.0.1")
+        if (ip.Success && Native.NativeAnalyzer.GoodIp(ip.Groups[1].Value, ip.Groups[2].Success))
         {
             Flag(e, "IP address", Severity.Medium);
             ctx.Add("ioc:ip", Severity.Medium, "IOC", "Hard-coded IP", Lang.L("IP ثابت، غالباً سيرفر تحكم (C2).", "Hard-coded IP, usually a command-and-control server (C2)."), "net.ip", m, ip.Value, needle);
@@ -175,7 +186,14 @@ public static class Analyzer
                     e.Decoded = $"[base64] PE EXECUTABLE · {raw.Length:N0} bytes";
                     Flag(e, "Embedded executable", Severity.Critical);
                     ctx.Add("str:b64pe", Severity.Critical, "PAYLOAD", "Executable hidden in a base64 string",
-                        Lang.L("نص base64 يحتوي برنامج كامل (MZ)، غالباً Payload يتحمّل بالذاكرة.", "A base64 string holds a whole program (MZ), usually a payload loaded in memory."), "net.payload", m, e.Decoded, needle);
+                        Lang.L("نص base64 يحتوي برنامج كامل (MZ)، غالباً Payload يتحمّل بالذاكرة.", "A base64 string holds a whole program (MZ), usually a payload loaded in memory."), "payload.string", m, e.Decoded, needle);
+                }
+                else if (raw.Length >= 256 && raw.Count(b => b is >= 0x20 and < 0x7F) <= raw.Length * 0.9)
+                {
+                    e.Decoded = $"[base64] binary · {raw.Length:N0} bytes";
+                    Flag(e, "Encoded blob", Severity.Medium);
+                    ctx.Add("str:b64blob", Severity.Medium, "PAYLOAD", "Binary data hidden in a base64 string",
+                        Lang.L("نص base64 يحتوي بيانات ثنائية، غالباً بايلود مشفّر يتفك وقت التشغيل.", "A base64 string holds binary data, usually an encrypted payload decoded at runtime."), "payload.blob", m, e.Decoded, needle);
                 }
             }
             catch (FormatException) { }
@@ -214,13 +232,13 @@ public static class Analyzer
         {
             e.Severity = Severity.High; e.Note = "embedded executable";
             ctx.Add("res:pe", Severity.High, "PAYLOAD", "Executable embedded as a resource",
-                Lang.L("برنامج كامل مخبّى داخل الموارد، غالباً يتفك ويشتغل وقت التشغيل.", "A whole program hidden in the resources, usually unpacked and run at runtime."), "net.payload", null, name);
+                Lang.L("برنامج كامل مخبّى داخل الموارد، غالباً يتفك ويشتغل وقت التشغيل.", "A whole program hidden in the resources, usually unpacked and run at runtime."), "payload.embedded", null, name);
         }
         else if (e.Kind == "binary" && entropy > 7.2 && data.Length > 4096)
         {
             e.Severity = Severity.Medium; e.Note = "high entropy (encrypted / packed)";
             ctx.Add("res:entropy", Severity.Medium, "OBFUSCATION", "Encrypted resource",
-                Lang.L("مورد بعشوائية عالية، غالباً مشفّر أو مضغوط ويتفك وقت التشغيل.", "A resource with high entropy, usually encrypted or packed and decoded at runtime."), "obf.xor", null, $"{name} · entropy {entropy:0.00}");
+                Lang.L("مورد بعشوائية عالية، غالباً مشفّر أو مضغوط ويتفك وقت التشغيل.", "A resource with high entropy, usually encrypted or packed and decoded at runtime."), "resource.encrypted", null, $"{name} · entropy {entropy:0.00}");
         }
     }
 

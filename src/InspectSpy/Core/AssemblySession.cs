@@ -579,7 +579,7 @@ public sealed class AssemblySession : IDisposable
         var projDir = System.IO.Path.Combine(dir, asmName);
         System.IO.Directory.CreateDirectory(projDir);
 
-        var types = Module.Types.ToList();
+        var types = Module.Types.Where(t => !t.IsGlobalModuleType).ToList();
         int done = 0, failed = 0;
         // Paths are compared case-insensitively, so types named Foo and foo in one namespace do
         // not write to the same file.
@@ -609,7 +609,7 @@ public sealed class AssemblySession : IDisposable
             string src;
             // A type whose C# output throws still gets a file holding the error as comments, and
             // it is counted as failed.
-            try { src = Decompiler.CSharp(t.MDToken.Raw); }
+            try { src = Decompiler.CSharpType(t.ReflectionFullName); }
             catch (Exception ex) { failed++; src = $"// InspectSpy: failed to decompile {t.FullName}\n// {ex.Message}\n"; }
 
             System.IO.File.WriteAllText(path, src, System.Text.Encoding.UTF8);

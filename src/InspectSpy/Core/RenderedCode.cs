@@ -87,7 +87,7 @@ public sealed class CodeOutput : ITextOutput
 
     public void WriteReference(OpCodeInfo opCode, bool omitSuffix = false)
     {
-        var text = omitSuffix ? opCode.Name.TrimEnd('.') : opCode.Name;
+        var text = omitSuffix && opCode.Name.Contains('.') ? opCode.Name[..(opCode.Name.LastIndexOf('.') + 1)] : opCode.Name;
         Write(text);
     }
 

@@ -115,7 +115,7 @@ public static class Embedded
         int tocLength = BinaryPrimitives.ReadInt32BigEndian(c[16..]);
         int version = BinaryPrimitives.ReadInt32BigEndian(c[20..]);
         // Newer archives add a 64-byte Python library name, so the cookie is 88 bytes long.
-        int cookieSize = cookie + 88 <= data.Length && data.Length - cookie - 88 < 16 ? 88 : 24;
+        int cookieSize = c.Length >= 88 && Encoding.ASCII.GetString(c[24..88]).Contains("python", StringComparison.OrdinalIgnoreCase) ? 88 : 24;
         long start = (long)cookie + cookieSize - length;
         if (start < 0 || start + toc + tocLength > data.Length) return null;
         var py = new PyArchive { PythonVersion = version };

@@ -313,7 +313,7 @@ public static class NativeAnalyzer
         }
     }
 
-    private static bool GoodIp(string ip, bool port)
+    internal static bool GoodIp(string ip, bool port)
     {
         if (ip.StartsWith("127.") || ip.StartsWith("0.") || ip.StartsWith("255.") || ip.StartsWith("224.")) return false;
         var parts = ip.Split('.');

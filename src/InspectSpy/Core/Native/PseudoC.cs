@@ -6,6 +6,7 @@
  * __asm lines, so nothing is hidden.
  */
 using System.Text;
+using System.Text.RegularExpressions;
 using Iced.Intel;
 
 namespace InspectSpy.Core.Native;
@@ -18,6 +19,8 @@ public static class PseudoC
         [Mnemonic.Xor] = "^=", [Mnemonic.Shl] = "<<=", [Mnemonic.Sal] = "<<=", [Mnemonic.Shr] = ">>=",
         [Mnemonic.Sar] = ">>=", [Mnemonic.Imul] = "*=",
     };
+
+    private static readonly Regex Prefixes = new(@"^((lock|rep|repe|repne|xacquire|xrelease|bnd|notrack) )*");
 
     public static string Lift(NativeProgram prog, NFunction fn)
     {
@@ -32,7 +35,8 @@ public static class PseudoC
         {
             if (labels.Contains(i.IP) && i.IP != fn.Start) sb.AppendLine($"loc_{i.IP:X}:");
             var text = prog.Text(i);
-            int sp = text.IndexOf(' ');
+            // The operands follow the mnemonic, past any lock / rep prefix.
+            int sp = text.IndexOf(' ', Prefixes.Match(text).Length);
             var ops = sp < 0 ? Array.Empty<string>() : text[(sp + 1)..].Trim().Split(", ");
             string a = ops.Length > 0 ? ops[0] : "", b = ops.Length > 1 ? ops[1] : "";
             string stmt;
