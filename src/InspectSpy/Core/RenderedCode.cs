@@ -87,7 +87,8 @@ public sealed class CodeOutput : ITextOutput
 
     public void WriteReference(OpCodeInfo opCode, bool omitSuffix = false)
     {
-        var text = omitSuffix && opCode.Name.Contains('.') ? opCode.Name[..(opCode.Name.LastIndexOf('.') + 1)] : opCode.Name;
+        int dot = opCode.Name.LastIndexOf('.');
+        var text = omitSuffix && dot >= 0 ? opCode.Name[..(dot + 1)] : opCode.Name;
         Write(text);
     }
 
