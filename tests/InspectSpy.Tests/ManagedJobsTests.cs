@@ -20,7 +20,22 @@ public class ManagedJobsTests
     [Fact]
     public void LoadAnalysesTheAssembly()
     {
-        using var s = Open();
+        // As a compiler leaves them: the framework on the assembly, and on the module ref-safety
+        // rules, whose attribute type the module carries itself.
+        var mod = TestFiles.Managed();
+        var attrBase = new TypeRefUser(mod, "System", "Attribute", mod.CorLibTypes.AssemblyRef);
+        var rules = new TypeDefUser("System.Runtime.CompilerServices", "RefSafetyRulesAttribute", attrBase) { Attributes = TypeAttributes.NotPublic | TypeAttributes.Sealed };
+        mod.Types.Add(rules);
+        var rulesCtor = new MethodDefUser(".ctor", MethodSig.CreateInstance(mod.CorLibTypes.Void, mod.CorLibTypes.Int32),
+            MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName) { Body = new CilBody() };
+        rules.Methods.Add(rulesCtor);
+        rulesCtor.Body.Instructions.Add(OpCodes.Ldarg_0.ToInstruction());
+        rulesCtor.Body.Instructions.Add(OpCodes.Call.ToInstruction(new MemberRefUser(mod, ".ctor", MethodSig.CreateInstance(mod.CorLibTypes.Void), attrBase)));
+        rulesCtor.Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        mod.CustomAttributes.Add(new CustomAttribute(rulesCtor, [new CAArgument(mod.CorLibTypes.Int32, 11)]));
+        mod.Assembly.CustomAttributes.Add(new CustomAttribute(new MemberRefUser(mod, ".ctor", MethodSig.CreateInstance(mod.CorLibTypes.Void, mod.CorLibTypes.String),
+            new TypeRefUser(mod, "System.Runtime.Versioning", "TargetFrameworkAttribute", mod.CorLibTypes.AssemblyRef)), [new CAArgument(mod.CorLibTypes.String, ".NETFramework,Version=v4.8")]));
+        using var s = Open(mod);
         var r = s.Report;
         Assert.False(s.IsNative);
         Assert.Equal("Sample", r.AssemblyName);

@@ -619,9 +619,10 @@ public sealed class AssemblySession : IDisposable
         var propDir = System.IO.Path.Combine(projDir, "Properties");
         System.IO.Directory.CreateDirectory(propDir);
         // AssemblyInfo.cs carries the assembly attributes, and the csproj sets
-        // GenerateAssemblyInfo to false so the SDK does not add the same attributes again. If this
-        // call throws, the project simply has no such file.
-        try { System.IO.File.WriteAllText(System.IO.Path.Combine(propDir, "AssemblyInfo.cs"), Decompiler.AssemblyAttributes(), System.Text.Encoding.UTF8); }
+        // GenerateAssemblyInfo and GenerateTargetFrameworkAttribute to false so the SDK does not
+        // add the same attributes again. RefSafetyRules is left out, as the compiler refuses it in
+        // source and adds it itself. If this call throws, the project simply has no such file.
+        try { System.IO.File.WriteAllLines(System.IO.Path.Combine(propDir, "AssemblyInfo.cs"), Decompiler.AssemblyAttributes().Split('\n').Select(l => l.TrimEnd('\r')).Where(l => !l.StartsWith("[module: RefSafetyRules(")), System.Text.Encoding.UTF8); }
         catch { }
 
         // csproj
@@ -644,6 +645,7 @@ $@"<Project Sdk=""Microsoft.NET.Sdk"">
     <AssemblyName>{asmName}</AssemblyName>
     <AllowUnsafeBlocks>true</AllowUnsafeBlocks>
     <GenerateAssemblyInfo>false</GenerateAssemblyInfo>
+    <GenerateTargetFrameworkAttribute>false</GenerateTargetFrameworkAttribute>
     <LangVersion>latest</LangVersion>
     <Nullable>disable</Nullable>
   </PropertyGroup>
