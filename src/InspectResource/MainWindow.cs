@@ -485,9 +485,9 @@ public partial class MainWindow : Window
 
         if (pr.Type == "ICON" || pr.Type == "GROUP_ICON")
         {
-            // A GROUP_ICON preview builds a full .ico from the whole resource list; a single ICON
-            // is wrapped alone. If decoding fails, control falls through to the text cases.
-            var img = IcoToImage(pr.Type == "GROUP_ICON" ? ResourceOps.BuildIco(peImage!.Resources) : ResourceOps.SingleIcon(pr));
+            // A GROUP_ICON preview builds a full .ico of that group from the resource list; a single
+            // ICON is wrapped alone. If decoding fails, control falls through to the text cases.
+            var img = IcoToImage(pr.Type == "GROUP_ICON" ? ResourceOps.BuildIco(peImage!.Resources, pr) : ResourceOps.SingleIcon(pr));
             if (img != null) { PreviewImg.Source = img; PreviewImg.Visibility = Visibility.Visible; return; }
         }
         // Bitmaps and type "3" get only a type and size line, not an image.
@@ -822,9 +822,10 @@ public partial class MainWindow : Window
             int n = 0;
             foreach (var pr in peImage?.Resources ?? new List<PeResource>())
             {
-                // Native files are named type_name.bin after sanitising, e.g. "ICON_1.bin"; an
-                // existing file of the same name is overwritten.
-                var nm = SafeName(pr.Type + "_" + pr.Name) + ".bin";
+                // Native files are named type_name.bin after sanitising, e.g. "ICON_1.bin", with
+                // _language added when several share type and name; an existing file of the same
+                // name is overwritten.
+                var nm = SafeName(pr.Type + "_" + pr.Name + (peImage!.Resources.Count(x => x.Type == pr.Type && x.Name == pr.Name) > 1 ? "_" + pr.Lang : "")) + ".bin";
                 File.WriteAllBytes(Path.Combine(dir, nm), pr.Data);
                 n++;
             }
@@ -914,9 +915,9 @@ public partial class MainWindow : Window
         };
         if (selectedRes?.Type == "ICON" || selectedRes?.Type == "GROUP_ICON")
         {
-            // Raw ICON/GROUP_ICON bytes are replaced by a full .ico: the whole group via BuildIco,
+            // Raw ICON/GROUP_ICON bytes are replaced by a full .ico: the selected group via BuildIco,
             // or one icon via SingleIcon.
-            bytes = selectedRes.Type == "GROUP_ICON" ? ResourceOps.BuildIco(peImage!.Resources) : ResourceOps.SingleIcon(selectedRes);
+            bytes = selectedRes.Type == "GROUP_ICON" ? ResourceOps.BuildIco(peImage!.Resources, selectedRes) : ResourceOps.SingleIcon(selectedRes);
         }
         var dlg = new SaveFileDialog { FileName = SafeName(baseName) + ext };
         if (!dlg.ShowDialog().GetValueOrDefault()) return;
@@ -1198,7 +1199,7 @@ public partial class MainWindow : Window
                 sb.AppendLine($"    tool: {g.Tool}");
                 sb.AppendLine($"    unpack: {g.How}");
             }
-            var lk = UnpackGuide.LinksFor(p.Name);
+            var lk = g == null ? null : UnpackGuide.LinksFor(g.Name);
             if (lk != null)
             {
                 if (!string.IsNullOrEmpty(lk.Source)) sb.AppendLine($"    source: {lk.Source}");

@@ -108,6 +108,14 @@ public class ManagedJobsTests
             bytes[(int)md.Metadata.PEImage.ToFileOffset(m.RVA)] = 0;
         using var broken = AssemblySession.Load(TestFiles.Save(bytes, ".dll"), null);
         Assert.Contains(broken.Report.Protections, p => p.Name == "Encrypted method bodies");
+
+        // Native-code methods carry no IL and are not counted.
+        var mixed = TestFiles.Managed();
+        for (int i = 0; i < 5; i++)
+            mixed.Types[1].Methods.Add(new MethodDefUser("N" + i, MethodSig.CreateStatic(mixed.CorLibTypes.Void),
+                MethodImplAttributes.Native, MethodAttributes.Public | MethodAttributes.Static));
+        using var native = Open(mixed);
+        Assert.DoesNotContain(native.Report.Protections, p => p.Name == "Encrypted method bodies");
     }
 
     [Fact]
@@ -170,16 +178,29 @@ public class ManagedJobsTests
         var m = s.Module;
         var type = Node(s, NodeKind.Class, "Dropper");
         MemberFactory.Method(m, type.Token, "public static int Count");
+        MemberFactory.Method(m, type.Token, "public static DateTime When");
         MemberFactory.Field(m, type.Token, "static string Version");
         Assert.Throws<InvalidOperationException>(() => MemberFactory.Field(m, type.Token, "Name"));
         ModuleEditor.Rename(m, type, "Loader");
+        // Deleting an event's accessor leaves the event without it.
+        var dropper = m.Find("Demo.Loader", false);
+        dropper.Events.Add(new EventDefUser("Changed", new TypeRefUser(m, "System", "EventHandler", m.CorLibTypes.AssemblyRef)) { AddMethod = dropper.FindMethod("Helper") });
         ModuleEditor.Delete(m, Node(s, NodeKind.Method, "Helper"));
+        Assert.Null(dropper.FindEvent("Changed").AddMethod);
         ModuleEditor.AddResource(m, "extra.txt", [1, 2, 3]);
         Assert.Throws<InvalidOperationException>(() => ModuleEditor.AddResource(m, "extra.txt", [4]));
+
+        // A renamed .resources resource takes the code strings naming it along.
+        ModuleEditor.AddResource(m, "Demo.Strings.resources", [5]);
+        dropper.FindMethod("Run").Body.Instructions.Insert(0, OpCodes.Ldstr.ToInstruction("Demo.Strings"));
+        dropper.FindMethod("Run").Body.Instructions.Insert(1, OpCodes.Pop.ToInstruction());
+        ModuleEditor.Rename(m, new TreeNode { Kind = NodeKind.Resource, Payload = new ResourceEntry { Name = "Demo.Strings.resources" } }, "Demo.Texts.resources");
 
         var saved = ModuleDefMD.Load(ModuleEditor.ToBytes(m));
         var t = saved.Find("Demo.Loader", false)!;
         Assert.NotNull(t.FindMethod("Count"));
+        Assert.True(t.FindMethod("When").ReturnType.IsValueType);
+        Assert.Contains(t.FindMethod("Run").Body.Instructions, i => i.Operand as string == "Demo.Texts");
         Assert.NotNull(t.FindField("Version"));
         Assert.Null(t.FindMethod("Helper"));
         Assert.NotNull(saved.Resources.FindEmbeddedResource("extra.txt"));
@@ -193,8 +214,20 @@ public class ManagedJobsTests
         var run = fix.Find("Demo.Dropper", false).FindMethod("Run");
         run.Body.Instructions.Clear();
         run.Body.Instructions.Add(OpCodes.Ret.ToInstruction());
+        // An existing property and event take the new source's types.
+        static void Shape(ModuleDef mod, TypeSig type, string delegateName)
+        {
+            var t = mod.Find("Demo.Dropper", false);
+            t.Properties.Add(new PropertyDefUser("Size", PropertySig.CreateStatic(type)));
+            t.Events.Add(new EventDefUser("Changed", new TypeRefUser(mod, "System", delegateName, mod.CorLibTypes.AssemblyRef)));
+        }
+        Shape(s.Module, s.Module.CorLibTypes.Int32, "EventHandler");
+        Shape(fix, fix.CorLibTypes.String, "Action");
         CodePatcher.Apply(s.Module, TestFiles.Bytes(fix));
-        Assert.Single(s.Module.Find("Demo.Dropper", false).FindMethod("Run").Body.Instructions);
+        var patched = s.Module.Find("Demo.Dropper", false);
+        Assert.Single(patched.FindMethod("Run").Body.Instructions);
+        Assert.Equal("System.String", patched.FindProperty("Size").PropertySig.RetType.FullName);
+        Assert.Equal("System.Action", patched.FindEvent("Changed").EventType.FullName);
 
         AssemblyEditor.Apply(s.Module, "Clean", "Clean tool", new Version(2, 0, 0, 0), new Dictionary<string, string> { ["Demo"] = "Tools" }, "");
         var path = TestFiles.Save([], ".dll");

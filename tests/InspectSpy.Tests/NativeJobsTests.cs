@@ -81,6 +81,13 @@ public class NativeJobsTests
 
         var single = ResourceOps.SingleIcon(pe.Resources.First(r => r.Type == "ICON"))!;
         Assert.Equal(ico, single);
+
+        // A second group gives its own image when it is the one chosen.
+        var group = pe.Resources.First(r => r.Type == "GROUP_ICON").Data.ToArray();
+        group[^2] = 9;
+        var second = new PeResource { Type = "GROUP_ICON", Name = "2", Data = group };
+        var res = pe.Resources.Concat([second, new PeResource { Type = "ICON", Name = "9", Data = [7, 7] }]).ToList();
+        Assert.Equal(new byte[] { 7, 7 }, ResourceOps.BuildIco(res, second)![22..]);
     }
 
     [Fact]

@@ -249,6 +249,11 @@ public static class CodePatcher
 					op = new PropertyDefUser(sp.Name, importer.Import(sp.PropertySig), sp.Attributes);
 					o.Properties.Add(op);
 				}
+				else
+				{
+					op.PropertySig = importer.Import(sp.PropertySig);
+					op.Attributes = sp.Attributes;
+				}
 				op.GetMethods.Clear();
 				// Accessors resolve through methods, which the loop above has just filled for this
 				// type.
@@ -264,6 +269,11 @@ public static class CodePatcher
 				{
 					oe = new EventDefUser(se.Name, importer.Import(se.EventType), se.Attributes);
 					o.Events.Add(oe);
+				}
+				else
+				{
+					oe.EventType = importer.Import(se.EventType);
+					oe.Attributes = se.Attributes;
 				}
 				// A null source accessor clears the target accessor.
 				oe.AddMethod = se.AddMethod is null ? null : methods[se.AddMethod];

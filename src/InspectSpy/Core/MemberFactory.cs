@@ -102,11 +102,13 @@ public static class MemberFactory
             {
                 // "System.Text.StringBuilder" splits into namespace "System.Text" and name
                 // "StringBuilder", while a bare "Version" is placed in "System". The reference
-                // always points at the core library's assembly ref.
+                // always points at the core library's assembly ref; a core type that is a struct
+                // here (DateTime, Guid, Decimal) is marked as a value type.
                 var i = core.LastIndexOf('.');
                 var ns = i > 0 ? core[..i] : "System";
                 var n = i > 0 ? core[(i + 1)..] : core;
-                scalar = new ClassSig(new TypeRefUser(m, ns, n, m.CorLibTypes.AssemblyRef));
+                var tr = new TypeRefUser(m, ns, n, m.CorLibTypes.AssemblyRef);
+                scalar = Type.GetType(ns + "." + n)?.IsValueType == true ? new ValueTypeSig(tr) : new ClassSig(tr);
             }
         }
         return array ? new SZArraySig(scalar) : scalar;

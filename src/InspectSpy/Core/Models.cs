@@ -198,7 +198,7 @@ public sealed class AnalysisReport
             ? KV("COMPILER", Compiler.Length > 0 ? Compiler : "unknown")
             : KV("FRAMEWORK", TargetFramework.Length > 0 ? TargetFramework : RuntimeVersion),
         KV("KIND", ModuleKind),
-        KV("PLATFORM", Platform + (IsILOnly ? "" : "  · mixed-mode")),
+        KV("PLATFORM", Platform + (IsILOnly || IsNative ? "" : "  · mixed-mode")),
         KV("ENTRY", EntryPoint.Length > 0 ? EntryPoint : "n/a"),
         IsNative
             ? KV("CODE", $"{MethodCount:N0} functions · {ImportCount:N0} imports")

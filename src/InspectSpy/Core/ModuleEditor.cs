@@ -72,10 +72,12 @@ public static class ModuleEditor
                 return;
             case NodeKind.Resource:
                 // The lookup uses the payload's init-only Name, so it finds the resource only
-                // while that name still matches the module's.
+                // while that name still matches the module's. RenameResources also rewrites the
+                // code strings naming a .resources base name.
                 var resource = FindResource(m, ((ResourceEntry)n.Payload!).Name)
                     ?? throw new InvalidOperationException("resource not found in the module");
-                resource.Name = newName;
+                var oldName = resource.Name.String;
+                RenameResources(m, x => x == oldName ? newName : null);
                 return;
         }
 
@@ -330,12 +332,18 @@ public static class ModuleEditor
                 else m.Types.Remove(td);
                 break;
             case MethodDef md:
-                // Clears any property's getter or setter that points at this method before
-                // removing it, so no property keeps a reference to the deleted method.
+                // Clears any property's getter or setter and any event's accessor that points at
+                // this method before removing it, so nothing keeps a reference to the deleted method.
                 foreach (var p in md.DeclaringType.Properties)
                 {
                     if (p.GetMethod == md) p.GetMethod = null;
                     if (p.SetMethod == md) p.SetMethod = null;
+                }
+                foreach (var ev in md.DeclaringType.Events)
+                {
+                    if (ev.AddMethod == md) ev.AddMethod = null;
+                    if (ev.RemoveMethod == md) ev.RemoveMethod = null;
+                    if (ev.InvokeMethod == md) ev.InvokeMethod = null;
                 }
                 md.DeclaringType.Methods.Remove(md);
                 break;

@@ -253,9 +253,10 @@ public static partial class UsageFinder
             case MethodSpec s: return Hits(s.Method, targets, type);
             case MemberRef mr:
                 IMemberForwarded? resolved = null;
-                // An exception during resolution is treated the same as an unresolved reference.
+                // An exception during resolution is treated the same as an unresolved reference, and
+                // so is a definition in another module, whose token numbers are its own.
                 try { resolved = mr.IsMethodRef ? (IMemberForwarded)mr.ResolveMethod()! : (IMemberForwarded)mr.ResolveField()!; } catch { }
-                return resolved is not null ? Hits(resolved, targets, type) : (type is not null && Resolve(mr.DeclaringType) == type);
+                return resolved is not null && resolved.Module == mr.Module ? Hits(resolved, targets, type) : (type is not null && Resolve(mr.DeclaringType) == type);
             case ITypeDefOrRef tr: return type is not null && Resolve(tr) == type;
             default: return false;
         }

@@ -501,7 +501,7 @@ public sealed class NativeSession
         if (Result.Decoded.Count > 0)
             File.WriteAllLines(Path.Combine(folder, "decrypted_strings.txt"),
                 Result.Decoded.Select(d => "[" + d.Algo + "] " + NameUtil.Visible(d.Text) + (d.FuncAddr != 0 ? "   ← " + Program.Functions[d.FuncAddr].Name : "")), Encoding.UTF8);
-        wrote += 3;
+        wrote += Result.Decoded.Count > 0 ? 3 : 2;
 
         if (report.Resources.Any(x => x.Data != null))
         {

@@ -321,9 +321,10 @@ public sealed class PeImage
             if (ordinal) ord = (int)(th & 0xFFFF);
             else
             {
-                // A name thunk points at a 2-byte hint followed by the name, hence the +2 below.
-                uint nameRva = (uint)(th & 0x7FFFFFFF);
-                name = CString(RvaToOffset(nameRva) + 2, 256);
+                // A name thunk points at a 2-byte hint followed by the name, hence the +2 below;
+                // a thunk that maps to no file offset leaves the name empty.
+                long nameOff = RvaToOffset((uint)(th & 0x7FFFFFFF));
+                if (nameOff >= 0) name = CString(nameOff + 2, 256);
             }
             Imports.Add(new PeImport { Dll = dll, Name = name, Ordinal = ord, IatRva = (uint)(iatRva + i * ptr), Delayed = delayed });
         }
