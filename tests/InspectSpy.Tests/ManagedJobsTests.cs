@@ -112,7 +112,7 @@ public class ManagedJobsTests
         // Native-code methods carry no IL and are not counted.
         var mixed = TestFiles.Managed();
         for (int i = 0; i < 5; i++)
-            mixed.Types[1].Methods.Add(new MethodDefUser("N" + i, MethodSig.CreateStatic(mixed.CorLibTypes.Void),
+            mixed.Find("Demo.Dropper", false).Methods.Add(new MethodDefUser("N" + i, MethodSig.CreateStatic(mixed.CorLibTypes.Void),
                 MethodImplAttributes.Native, MethodAttributes.Public | MethodAttributes.Static));
         using var native = Open(mixed);
         Assert.DoesNotContain(native.Report.Protections, p => p.Name == "Encrypted method bodies");

@@ -172,8 +172,9 @@ public static class ObfuscationDetector
         // 5) Encrypted method bodies — managed methods with no readable IL that are NOT natively generated
         int bodyless = 0;
         // Methods that normally lack IL are excluded: abstract, P/Invoke, internal-call,
-        // runtime-implemented and native-code ones, plus every method of an interface. The remainder is added to
-        // the context's broken-body count. A combined total of 5 or more yields a High finding.
+        // runtime-implemented and native-code ones, plus every method of an interface. The
+        // remainder is added to the context's broken-body count. A combined total of 5 or more
+        // yields a High finding.
         foreach (var t in types)
             foreach (var m in t.Methods)
                 if (!m.HasBody && !m.IsAbstract && !m.IsPinvokeImpl && !m.IsInternalCall &&
