@@ -168,7 +168,7 @@ public sealed class AssemblySession : IDisposable
     //                            RENDERING A NODE
     // ════════════════════════════════════════════════════════════════════════
 
-    /// Native: mode = node.RenderMode. Managed: il = boolean.
+    /// Native: mode 0 is pseudo-C, 1 the listing and 2 hex. Managed: mode 1 is IL.
     public string Render(TreeNode n, int mode, CancellationToken ct)
     { return IsNative ? Native!.Render(n, mode, ct) : Render(n, mode == 1, ct); }
 

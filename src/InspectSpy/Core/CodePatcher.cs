@@ -89,7 +89,7 @@ public static class CodePatcher
 		/// resolved with target.Find; anything else gets null.
 		/// </summary>
 		public override ITypeDefOrRef Map(ITypeDefOrRef type) =>
-			type is TypeDef d ? (ITypeDefOrRef)types.GetValueOrDefault(d) :
+			type is TypeDef d ? types.GetValueOrDefault(d) :
 			type is TypeRef r && r.DefinitionAssembly?.Name.String == self ? target.Find(r) : null;
 		public override IField Map(FieldDef field) => fields.GetValueOrDefault(field);
 		public override IMethod Map(MethodDef method) => methods.GetValueOrDefault(method);

@@ -199,12 +199,11 @@ public static class PeInfo
         int sp = r.Pos;
         for (int i = 0; i < streams && sp + 8 < d.Length; i++)
         {
-            int so = sp;
-            int nameStart = so + 8;
+            int nameStart = sp + 8;
             int end = Array.IndexOf(d, (byte)0, nameStart);
             if (end < 0) break;
             string sname = Encoding.ASCII.GetString(d, nameStart, end - nameStart);
-            r.Begin($"Storage Stream #{i}: {sname}", so);
+            r.Begin($"Storage Stream #{i}: {sname}", sp);
             r.Num("iOffset", 4, v => $"file 0x{md + (long)v:X8}");
             r.Num("iSize", 4);
             int namePadded = (end - nameStart + 1 + 3) & ~3;

@@ -97,7 +97,7 @@ public static class SearchEngine
                         // "!Entry".
                         string dll = (string)(m.ImplMap.Module?.Name ?? ""), entry = (string)m.ImplMap.Name;
                         if (Match(dll) || Match(entry))
-                            hits.Add(new SearchHit { Kind = "P/Invoke", Name = dll + "!" + entry, Location = NameUtil.Clean(t.FullName + "." + (string)m.Name), Token = m.MDToken.Raw, Node = Node(s, m.MDToken.Raw) });
+                            hits.Add(new SearchHit { Kind = "P/Invoke", Name = dll + "!" + entry, Location = NameUtil.Clean(t.FullName + "." + m.Name), Token = m.MDToken.Raw, Node = Node(s, m.MDToken.Raw) });
                     }
         }
 
@@ -120,11 +120,11 @@ public static class SearchEngine
                         // opcode; after a string hit the instruction is not tested as a number.
                         if (ins.Operand is string op && (all || kind == SearchKind.String) && Match(op))
                         {
-                            hits.Add(new SearchHit { Kind = "String", Name = NameUtil.Visible(op), Location = NameUtil.Clean(t.FullName + "." + (string)m.Name), Token = m.MDToken.Raw, Needle = op, Node = Node(s, m.MDToken.Raw) });
+                            hits.Add(new SearchHit { Kind = "String", Name = NameUtil.Visible(op), Location = NameUtil.Clean(t.FullName + "." + m.Name), Token = m.MDToken.Raw, Needle = op, Node = Node(s, m.MDToken.Raw) });
                             continue;
                         }
                         if (numeric && Equal(ins, target))
-                            hits.Add(new SearchHit { Kind = "Number", Name = ins.ToString()!, Location = NameUtil.Clean(t.FullName + "." + (string)m.Name), Token = m.MDToken.Raw, Needle = query, Node = Node(s, m.MDToken.Raw) });
+                            hits.Add(new SearchHit { Kind = "Number", Name = ins.ToString()!, Location = NameUtil.Clean(t.FullName + "." + m.Name), Token = m.MDToken.Raw, Needle = query, Node = Node(s, m.MDToken.Raw) });
                     }
                 }
                 // Field constants are compared by reparsing their ToString text, so a double 3.0

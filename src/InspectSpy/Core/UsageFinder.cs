@@ -198,7 +198,7 @@ public static partial class UsageFinder
             w.Line("");
             w.Line("// P/Invoke " + Lang.L("الدوال المستوردة", "imports") + $" ({listed.Count})");
             foreach (var meth in listed)
-                w.Item(Label(meth) + "   -> " + (string)meth.ImplMap!.Name, meth.MDToken.Raw);
+                w.Item(Label(meth) + "   -> " + meth.ImplMap!.Name, meth.MDToken.Raw);
         }
 
         var users = new SortedDictionary<string, MethodDef>(StringComparer.Ordinal);
@@ -222,7 +222,7 @@ public static partial class UsageFinder
                     {
                         MethodSpec ms => targets.Contains(ms.Method.MDToken.Raw) || (target is TypeRef && ((IMemberRef)ms.Method).DeclaringType == target),
                         MemberRef mr => targets.Contains(mr.MDToken.Raw) || (target is TypeRef && mr.Class == target),
-                        TypeSpec ts => target is TypeRef && ts.TypeSig?.ToString()?.Contains(((TypeRef)target).FullName, StringComparison.Ordinal) == true,
+                        TypeSpec ts => target is TypeRef tr && ts.TypeSig?.ToString()?.Contains(tr.FullName, StringComparison.Ordinal) == true,
                         IMDTokenProvider p => targets.Contains(p.MDToken.Raw),
                         _ => false,
                     };

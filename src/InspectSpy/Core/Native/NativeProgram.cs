@@ -71,7 +71,7 @@ namespace InspectSpy.Core.Native
         /// </summary>
         public List<NFunction> Ordered { get; private set; } = new();
 
-        #region Limits (§ safety and performance bounds)
+        #region Limits (safety and performance bounds)
 
         /// <summary>
         /// Checked against MaxTotal only before a new function is walked, so the final total can
