@@ -102,13 +102,13 @@ public static class CodePatcher
 				if (type.IsGlobalModuleType || IsEmbedded(type)) continue;
 				// The name is matched in non-reflection form; nested types are matched separately
 				// by Pair.
-				var clone = target.Find(type.FullName, isReflectionName: false);
-				if (clone is null)
+				var partner = target.Find(type.FullName, isReflectionName: false);
+				if (partner is null)
 				{
-					clone = NewType(type);
-					target.Types.Add(clone);
+					partner = NewType(type);
+					target.Types.Add(partner);
 				}
-				Pair(type, clone);
+				Pair(type, partner);
 			}
 
 			// Shell first, members second: every later pass maps references

@@ -259,8 +259,7 @@ public sealed class DecompilerService : IDisposable
     {
         lock (vbCache) { if (vbCache.TryGetValue(token, out var cached)) return cached; }
         var h = MetadataTokens.EntityHandle((int)token);
-        // This local shadows the cs field inside this method.
-        string cs;
+        string csharp;
         lock (gate)
         {
             if (vbSource is null)
@@ -269,11 +268,10 @@ public sealed class DecompilerService : IDisposable
                 vbSettings.SetLanguageVersion(LanguageVersion.CSharp7_3);
                 vbSource = new CSharpDecompiler(pe, resolver, vbSettings);
             }
-            cs = vbSource.DecompileAsString(h);    // IL -> C#
+            csharp = vbSource.DecompileAsString(h);    // IL -> C#
         }
         ct.ThrowIfCancellationRequested();  // lehessen megszakítani mielőtt a lassú Roslyn elindul
-        var vbRefs = VbReferences();
-        var vb = VbConverter.Convert(cs, h.Kind != HandleKind.TypeDefinition, vbRefs, ct);   // teljes C#->VB
+        var vb = VbConverter.Convert(csharp, h.Kind != HandleKind.TypeDefinition, VbReferences(), ct);   // teljes C#->VB
         // Two concurrent requests for the same token can both convert; the later write simply
         // replaces the earlier entry.
         lock (vbCache) vbCache[token] = vb;
@@ -313,22 +311,22 @@ public sealed class DecompilerService : IDisposable
     {
         var h = MetadataTokens.EntityHandle((int)token);
         // Same disassembly as ILRich, collected as plain text.
-        var dis = new PlainTextOutput();
-        var opts = new ReflectionDisassembler(dis, ct) { DetectControlStructure = true, ShowSequencePoints = false, ShowMetadataTokens = true };
+        var output = new PlainTextOutput();
+        var dis = new ReflectionDisassembler(output, ct) { DetectControlStructure = true, ShowSequencePoints = false, ShowMetadataTokens = true };
         lock (gate)
         {
             switch (h.Kind)
             {
-                case HandleKind.MethodDefinition: opts.DisassembleMethod(pe, (MethodDefinitionHandle)h); break;
-                case HandleKind.TypeDefinition: opts.DisassembleType(pe, (TypeDefinitionHandle)h); break;
-                case HandleKind.FieldDefinition: opts.DisassembleField(pe, (FieldDefinitionHandle)h); break;
-                case HandleKind.PropertyDefinition: opts.DisassembleProperty(pe, (PropertyDefinitionHandle)h); break;
-                case HandleKind.EventDefinition: opts.DisassembleEvent(pe, (EventDefinitionHandle)h); break;
+                case HandleKind.MethodDefinition: dis.DisassembleMethod(pe, (MethodDefinitionHandle)h); break;
+                case HandleKind.TypeDefinition: dis.DisassembleType(pe, (TypeDefinitionHandle)h); break;
+                case HandleKind.FieldDefinition: dis.DisassembleField(pe, (FieldDefinitionHandle)h); break;
+                case HandleKind.PropertyDefinition: dis.DisassembleProperty(pe, (PropertyDefinitionHandle)h); break;
+                case HandleKind.EventDefinition: dis.DisassembleEvent(pe, (EventDefinitionHandle)h); break;
                 // Returns directly, so the empty text output is never used.
                 default: return "// no IL for this item";
             }
         }
-        return dis.ToString();
+        return output.ToString();
     }
 
     /// <summary>WPF/WinForms/System.* referencia-assemblyk tipikus helyei, a resolver keresesi mappainak.
