@@ -298,33 +298,33 @@ public partial class MainWindow : Window
         RenderDlls(r);
 
         // ---- DETECT -----------------------------------------------------
-        var lines = r.Protections ?? new List<ProtectionInfo>();
+        var layers = r.Protections ?? new List<ProtectionInfo>();
         // Headline is the first detected protection; with none it falls back to the compiler (or
         // "Native (C/C++)") for native files, or the target framework (or ".NET") for managed
         // ones.
-        var head = lines.Count > 0 ? lines[0].Name
+        var head = layers.Count > 0 ? layers[0].Name
             : (r.IsNative ? (string.IsNullOrEmpty(r.Compiler) ? "Native (C/C++)" : r.Compiler)
                           : (!string.IsNullOrEmpty(r.TargetFramework) ? r.TargetFramework : ".NET"));
         DetectHead.Text = head;
         // With protections, the dot takes the worst protection severity; otherwise it uses the
         // report's own verdict severity.
-        var verdictSev = lines.Count > 0 ? Max(lines) : r.VerdictSeverity;
+        var verdictSev = layers.Count > 0 ? Max(layers) : r.VerdictSeverity;
         VerdictDot.Fill = Palette.ForSeverity(verdictSev);
         // The Arabic verdict is used only when Arabic is active and that text exists; otherwise
         // the default verdict.
         var v = Lang.Arabic && !string.IsNullOrEmpty(r.VerdictArabic) ? r.VerdictArabic : r.Verdict;
         DetectSub.Text = (string.IsNullOrEmpty(v) ? "" : v + "   ·   ") +
                          Lang.L($"درجة {r.Score}", $"score {r.Score}") +
-                         (lines.Count > 1 ? Lang.L($"   ·   {lines.Count} طبقات حماية", $"   ·   {lines.Count} protection layers") : "");
+                         (layers.Count > 1 ? Lang.L($"   ·   {layers.Count} طبقات حماية", $"   ·   {layers.Count} protection layers") : "");
 
         // unpacking guide
         UnpackPanel.Children.Clear();
         // One card per protection layer, each using its named guide and falling back to the
         // report-level guide when the name is unknown.
-        if (lines.Count > 0)
+        if (layers.Count > 0)
         {
             UnpackCap.Text = Lang.L("الحماية  ·  كيف تفكّها", "PROTECTION  ·  HOW TO UNPACK");
-            foreach (var p in lines)
+            foreach (var p in layers)
                 UnpackPanel.Children.Add(BuildCard(p.Name, p.Evidence, UnpackGuide.Lookup(p.Name) ?? UnpackGuide.ForReport(r)));
         }
         else
@@ -349,15 +349,15 @@ public partial class MainWindow : Window
     private void RenderResources(AnalysisReport r)
     {
         ResPanel.Children.Clear();
-        var pe = peImage?.Resources ?? new List<PeResource>();
+        var native = peImage?.Resources ?? new List<PeResource>();
         // Save icon needs a GROUP_ICON entry, because the saved .ico is built from the icon group.
-        bool hasIcon = pe.Exists(x => x.Type == "GROUP_ICON");
+        bool hasIcon = native.Exists(x => x.Type == "GROUP_ICON");
         SaveIconBtn.IsEnabled = hasIcon;
         // Extract is enabled when either the native or the managed list has entries.
-        ExtractBtn.IsEnabled = ExtractAllBtn.IsEnabled = pe.Count > 0 || (r.Resources != null && r.Resources.Count > 0);
+        ExtractBtn.IsEnabled = ExtractAllBtn.IsEnabled = native.Count > 0 || (r.Resources != null && r.Resources.Count > 0);
 
         // ---- NATIVE resources (icons / manifest / version / images) ----
-        if (pe.Count == 0 && (r.Resources == null || r.Resources.Count == 0))
+        if (native.Count == 0 && (r.Resources == null || r.Resources.Count == 0))
         {
             ResPanel.Children.Add(new TextBlock
             {
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         }
 
         // Groups are sorted by type name and show their count, e.g. "ICON  (3)".
-        foreach (var grp in pe.GroupBy(x => x.Type).OrderBy(g => g.Key))
+        foreach (var grp in native.GroupBy(x => x.Type).OrderBy(g => g.Key))
         {
             ResPanel.Children.Add(GroupHeader($"{grp.Key}  ({grp.Count()})"));
             // A language id of 0 is left off the row text; the size is shown via ByteText.
@@ -674,26 +674,25 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         var sp = new StackPanel { Children = { head, sub } };
-        var card = new Border
+        return new Border
         {
             Width = 232,
             Background = active ? Br("Bg2") : Brushes.Transparent,
             BorderBrush = active ? Palette.ForSeverity(sev) : Br("Line"),
-            BorderThickness = new Thickness(active ? 1 : 1),
+            BorderThickness = new Thickness(1),
             Opacity = active ? 1 : 0.55,
             Padding = new Thickness(14, 11, 12, 12),
             Margin = new Thickness(0, 0, 10, 10),
             Child = sp,
         };
-        return card;
     }
 
     // ---- icons ---------------------------------------------------------
     private void RenderIcons()
     {
         IconsPanel.Children.Clear();
-        var pe = peImage?.Resources ?? new List<PeResource>();
-        var singles = pe.FindAll(x => x.Type == "ICON");
+        var native = peImage?.Resources ?? new List<PeResource>();
+        var singles = native.FindAll(x => x.Type == "ICON");
         // Only single ICON entries are checked here, so a file with a group but no ICON entries
         // gets the "no icon" message.
         if (singles.Count == 0)
@@ -707,7 +706,7 @@ public partial class MainWindow : Window
             });
             return;
         }
-        var main = IcoToImage(ResourceOps.BuildIco(pe));
+        var main = IcoToImage(ResourceOps.BuildIco(native));
         if (main != null)
             IconsPanel.Children.Add(IconTile(main, "MAIN", 96));
         foreach (var si in singles)
@@ -758,7 +757,7 @@ public partial class MainWindow : Window
         // Libraries are ordered by their worst import severity, highest first, then by name, so
         // risky libraries come to the top.
         var dlls = imports.GroupBy(i => string.IsNullOrEmpty(i.Dll) ? "(managed)" : i.Dll, StringComparer.OrdinalIgnoreCase)
-            .OrderByDescending(g => g.Max(i => (int)i.Severity)).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(g => g.Max(i => i.Severity)).ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
         DllsLead.Text = $"{dlls.Count} libraries   ·   {imports.Count} imported APIs"
                         + (imports.Exists(i => i.Severity >= Severity.Medium) ? "   ·   ⚠ some are commonly abused (highlighted)" : "");
@@ -775,8 +774,7 @@ public partial class MainWindow : Window
         }
         foreach (var g in dlls)
         {
-            // Severity is maxed as int and cast back, so the enum's numeric order defines "worst".
-            var worst = (Severity)g.Max(i => (int)i.Severity);
+            var worst = g.Max(i => i.Severity);
             var head = new TextBlock { FontFamily = Ff("MonoFont"), FontSize = 12, Margin = new Thickness(0, 12, 0, 5) };
             head.Inlines.Add(new Run(g.Key) { Foreground = worst >= Severity.Medium ? Palette.ForSeverity(worst) : Br("Silver") });
             head.Inlines.Add(new Run($"   ({g.Count()})") { Foreground = Br("FgFaint") });
@@ -784,7 +782,7 @@ public partial class MainWindow : Window
             var wrap = new WrapPanel();
             // At most 120 chips per library, highest severity first, so a huge import list stays
             // renderable.
-            foreach (var im in g.OrderByDescending(i => (int)i.Severity).Take(120))
+            foreach (var im in g.OrderByDescending(i => i.Severity).Take(120))
             {
                 // The chip shows the function name, or the note when the function name is empty.
                 string txt = string.IsNullOrEmpty(im.Function) ? im.Note : im.Function;
