@@ -78,7 +78,7 @@ public static class HexView
                                            "This method has no body (abstract / extern / P/Invoke).");
         var sb = new StringBuilder();
         sb.Append("// ").Append(NameUtil.Clean(md!.FullName)).Append('\n');
-        sb.Append($"// RVA 0x{(uint)(int)md.RVA:X8}   file offset 0x{off:X8}   " +
+        sb.Append($"// RVA 0x{(uint)md.RVA:X8}   file offset 0x{off:X8}   " +
                   $"header {header} bytes   code {code} bytes\n\n");
 
         // Without instructions, the header and code are shown as one hexdump.

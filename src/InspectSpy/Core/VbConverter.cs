@@ -77,14 +77,14 @@ public static class VbConverter
         int end = lines.FindLastIndex(l => l.Trim() == "End Class");
         if (end <= start) return vb;
 
-        var out_ = new StringBuilder();
+        var result = new StringBuilder();
         foreach (var l in lines.Take(start).Where(l => l.TrimStart().StartsWith("Imports ", StringComparison.Ordinal)))
-            out_.Append(l).Append('\n');
-        if (out_.Length > 0) out_.Append('\n');
+            result.Append(l).Append('\n');
+        if (result.Length > 0) result.Append('\n');
 
         foreach (var l in lines.Skip(start + 1).Take(end - start - 1))
-            out_.Append(l.StartsWith("    ", StringComparison.Ordinal) ? l[4..] : l).Append('\n');
+            result.Append(l.StartsWith("    ", StringComparison.Ordinal) ? l[4..] : l).Append('\n');
 
-        return out_.ToString().Trim('\n');
+        return result.ToString().Trim('\n');
     }
 }
